@@ -1,7 +1,26 @@
 using System.Collections.Generic;
+using LanmeLio.Kit;
 
 namespace LanmeLio.DisplayTester
 {
+    /// <summary>A question's answer for one display; NotTested until the question is answered.</summary>
+    internal enum Answer { NotTested, Pass, Problem, NotSure }
+
+    /// <summary>How PatternPainter draws a pattern; Motion is drawn frame by frame by MotionScene.</summary>
+    internal enum PatternKind
+    {
+        Solid, GreyRamp, RgbRamps, DarkBrightRamps, BlackLevels, WhiteLevels, GammaChart,
+        FineLines, SmallText, ViewingAngles, Motion
+    }
+
+    /// <summary>One reading of the displays and the machine, taken off the UI thread and then
+    /// rendered.</summary>
+    internal sealed class Snapshot
+    {
+        public List<DisplayInfo> Displays { get; set; }
+        public MachineInfo Machine { get; set; }
+    }
+
     internal sealed class OverlayInfo
     {
         public string Title { get; set; }

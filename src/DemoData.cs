@@ -92,7 +92,7 @@ namespace LanmeLio.DisplayTester
             foreach (TestGroup g in TestCatalog.Groups)
             {
                 // Keyed by group id, so every group the catalog holds gets an answer.
-                first.Answers[g.Id] = g.Id == "pixels" ? Answer.Yes : Answer.Pass;
+                first.Answers[g.Id] = g.Id == "pixels" ? Answer.Problem : Answer.Pass;
             }
             // 719 frames in 11.99 s is 59.97 fps, just under the 60.02 Hz refresh, with no frames
             // skipped.

@@ -262,7 +262,7 @@ namespace LanmeLio.DisplayTester
                     row.Chip(r.Motion.FpsText, r.Motion.RateOk ? Tone.Good : Tone.Warn);
                     row.Chip(Fmt.Plural(r.Motion.Skipped, "skipped frame", "skipped frames"), r.Motion.PacingOk ? Tone.Good : Tone.Warn);
                 }
-                row.WithAction(a == Answer.Unknown ? "Run" : "Run again", "\uE768", delegate { StartTest(new[] { run }); });
+                row.WithAction(a == Answer.NotTested ? "Run" : "Run again", "\uE768", delegate { StartTest(new[] { run }); });
                 rows.Add(row);
             }
 
