@@ -526,7 +526,6 @@ BOOL PeekMessageA(MSG *msg, void *hwnd, uint32_t min, uint32_t max, uint32_t rem
     }
     return FALSE;
 }
-BOOL PeekMessage(MSG *msg, void *hwnd, uint32_t min, uint32_t max, uint32_t remove) { return PeekMessageA(msg, hwnd, min, max, remove); }
 
 /* Waits until everything drawn has reached the X server, then for the next tick of the
  * displays' refresh rate. */
@@ -605,8 +604,6 @@ BOOL EnumDisplaySettingsExW(const WCHAR *name, DWORD mode, DEVMODEW *dm, DWORD f
     dm->dmDisplayFrequency = RATE;
     return TRUE;
 }
-BOOL EnumDisplaySettingsEx(const WCHAR *name, DWORD mode, DEVMODEW *dm, DWORD flags) { return EnumDisplaySettingsExW(name, mode, dm, flags); }
-BOOL EnumDisplayDevices(const WCHAR *device, DWORD index, DISPLAY_DEVICEW *dd, DWORD flags) { return EnumDisplayDevicesW(device, index, dd, flags); }
 
 typedef struct { DWORD LowPart; LONG HighPart; } LUID;
 typedef struct { DWORD num, den; } RATIONAL;
