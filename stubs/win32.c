@@ -478,11 +478,8 @@ uint32_t GetDpiForWindow(Window hwnd)
 {
     Display *d = display();
     XWindowAttributes a;
-    if (!d || !hwnd || !window_valid(d, hwnd, &a)) return 0;
-    int x, y;
-    Window child;
-    XTranslateCoordinates(d, hwnd, DefaultRootWindow(d), a.width / 2, a.height / 2, &x, &y, &child);
-    return head_at((POINT){ x, y }, 2) < 0 ? 0 : (uint32_t)screen_dpi();
+    /* One DPI for the whole X screen, so any window's is the screen's. */
+    return d && hwnd && window_valid(d, hwnd, &a) ? (uint32_t)screen_dpi() : 0;
 }
 
 /* X scales no window, so each one sees every physical pixel: per-monitor aware (v2). */

@@ -126,9 +126,8 @@ namespace LanmeLio.Kit
             {
                 if (Array.IndexOf(cards, old) >= 0) continue;
                 content.Controls.Remove(old);
-                // Message cards are made for one showing; the program's own cards are kept for
-                // the next page.
-                // Disposed after the current message: the click that replaced it may be its own.
+                // Message cards are made for one showing (disposed after the current message, as
+                // the click that replaced one may be its own); the program's cards are kept.
                 if (old is MessageCard) Defer(old.Dispose);
             }
             shown = cards;
@@ -171,12 +170,12 @@ namespace LanmeLio.Kit
             {
                 // A row takes cards while their spans fit in 12 columns.
                 int end = i, used = 0;
-                while (end < shown.Length && (end == i || used + Span(shown[end]) <= 12)) used += Span(shown[end++]);
+                while (end < shown.Length && (end == i || used + shown[end].Span <= 12)) used += shown[end++].Span;
                 int[] widths = new int[end - i];
                 int rowHeight = 0, taken = 0;
                 for (int k = i; k < end; k++)
                 {
-                    int span = Span(shown[k]);
+                    int span = shown[k].Span;
                     int w = (int)Math.Round(column * span + gap * (span - 1));
                     // A full row ends exactly at the right edge.
                     if (k == end - 1 && used == 12) w = width - taken;
@@ -195,11 +194,6 @@ namespace LanmeLio.Kit
                 i = end;
             }
             content.AutoScrollMinSize = new Size(0, y - gap + margin);
-        }
-
-        private static int Span(CardBase c)
-        {
-            return Math.Max(1, Math.Min(12, c.Span));
         }
 
         /// <summary>A card in place of the page while work runs.</summary>
