@@ -311,9 +311,9 @@ namespace LanmeLio.DisplayTester
             int rows = 1, x = 0;
             foreach (var chip in tests)
             {
-                int cw = Ui.ChipWidth(T, chip.Key) + T.S(6);
+                int cw = Ui.ChipWidth(T, chip.Key);
                 if (x + cw > w && x > 0) { rows++; x = 0; }
-                x += cw;
+                x += cw + T.S(6);
             }
             return rows;
         }
