@@ -8,8 +8,8 @@ using Xunit;
 
 namespace LanmeLio.DisplayTester.Tests
 {
-    /// <summary>The rules the jobs rest on: machine names, links, options, the scan, the grid and
-    /// the player's keys.</summary>
+    /// <summary>The rules beneath what a user does: machine names, links, options, the scan, the
+    /// grid and the player's keys.</summary>
     public class RuleTests
     {
         [Fact]

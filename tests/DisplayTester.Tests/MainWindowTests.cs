@@ -10,8 +10,8 @@ using Xunit;
 
 namespace LanmeLio.DisplayTester.Tests
 {
-    /// <summary>One test a job, run through MainWindow as the program runs it.</summary>
-    public class JobTests
+    /// <summary>What a user does, run through MainWindow as the program runs it.</summary>
+    public class MainWindowTests
     {
         [Fact]
         public void StartShowsTheDisplaysOfTheXServer()
