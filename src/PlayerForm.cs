@@ -230,7 +230,7 @@ namespace LanmeLio.DisplayTester {
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData) {
       Step s = Current;
-      bool inPattern = s != null && s.Kind != StepKind.Pattern;
+      bool onCard = s != null && s.Kind != StepKind.Pattern;
       switch (keyData) {
         case Keys.Escape:
           Finish(); return true;
@@ -242,7 +242,7 @@ namespace LanmeLio.DisplayTester {
         case Keys.Prior: case Keys.Left:
           Back(); return true;
         case Keys.H:
-          if (!inPattern) {
+          if (!onCard) {
             hintsHidden = !hintsHidden;
             overlayAlpha = hintsHidden ? 0f : 1f;
             shownAt = DateTime.Now;

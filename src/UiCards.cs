@@ -346,30 +346,29 @@ namespace LanmeLio.DisplayTester
         protected override void PaintContent(Graphics g)
         {
             int x = TextLeft;
-            // Despite its name, this holds the available width, not a right-hand coordinate.
-            int right = Math.Max(T.S(100), Width - x - Pad);
+            int textWidth = Math.Max(T.S(100), Width - x - Pad);
             int ty = Pad;
 
-            Ui.TextFit(g, heading, T.CardTitle, Palette.Text, x, ty, right);
+            Ui.TextFit(g, heading, T.CardTitle, Palette.Text, x, ty, textWidth);
             ty += Ui.Measure("Ag", T.CardTitle).Height + T.S(6);
 
-            int th = Ui.WrappedHeight(text, T.Body, right);
-            Ui.Wrapped(g, text, T.Body, Palette.Muted, new Rectangle(x, ty, right, th));
+            int th = Ui.WrappedHeight(text, T.Body, textWidth);
+            Ui.Wrapped(g, text, T.Body, Palette.Muted, new Rectangle(x, ty, textWidth, th));
             ty += th + T.S(14);
 
             int cx = x;
             foreach (var chip in tests)
             {
                 int w = Ui.ChipWidth(T, chip.Key);
-                if (cx + w > x + right && cx > x) { cx = x; ty += Ui.ChipHeight(T) + T.S(6); }
+                if (cx + w > x + textWidth && cx > x) { cx = x; ty += Ui.ChipHeight(T) + T.S(6); }
                 cx += Ui.Chip(g, T, chip.Key, chip.Value, cx, ty) + T.S(6);
             }
             // One chip row is always added, even with no chips, to match ChipRows returning 1 for
             // an empty list.
             ty += Ui.ChipHeight(T) + T.S(12);
 
-            int kh = Ui.WrappedHeight(KeysLine, T.Small, right);
-            Ui.Wrapped(g, KeysLine, T.Small, Palette.Faint, new Rectangle(x, ty, right, kh));
+            int kh = Ui.WrappedHeight(KeysLine, T.Small, textWidth);
+            Ui.Wrapped(g, KeysLine, T.Small, Palette.Faint, new Rectangle(x, ty, textWidth, kh));
         }
     }
 }
