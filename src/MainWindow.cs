@@ -171,8 +171,8 @@ namespace LanmeLio.DisplayTester
             else if (oneTimeNotice != null)
             {
                 // The field is cleared as it is read, so the notice appears on one render only.
-                Tone t = Tone.Info; string text = oneTimeNotice; oneTimeNotice = null;
-                notice.Set(t, text, "Show example results", delegate { SwitchDemo(true); });
+                string text = oneTimeNotice; oneTimeNotice = null;
+                notice.Set(Tone.Info, text, "Show example results", delegate { SwitchDemo(true); });
             }
             else if (DataMissing)
                 notice.Set(Tone.Warn, "Windows did not report the name or size of " + (displays.Count > 1 ? "every display" : "this display") + " (common in virtual machines, with docks and some adapters). All tests still work. Want to see a complete result first?", "Show demo", delegate { SwitchDemo(true); });

@@ -138,7 +138,7 @@ namespace LanmeLio.DisplayTester {
                 int gap = (int)(size * 0.3);
                 int row = 10 * size + 9 * gap;
                 int x0 = (w - row) / 2, y0 = (h - size) / 2 - (int)(h * 0.04);
-                Color lineCol = dark ? Color.FromArgb(0x78, 0x78, 0x78) : Color.FromArgb(0x78, 0x78, 0x78);
+                Color lineCol = Color.FromArgb(0x78, 0x78, 0x78);
                 using (Font num = PxFont("Segoe UI Semibold", Math.Max(t.F(15), size * 0.22f)))
                 using (Font cap = PxFont("Segoe UI", Math.Max(t.F(16), Math.Min(t.F(26), size * 0.2f)))) {
                     for (int i = 0; i < 10; i++) {

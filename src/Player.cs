@@ -105,7 +105,7 @@ namespace LanmeLio.DisplayTester {
                     // Picks the frame at which the object has travelled 42% of the width; its left
                     // edge sits objW short of that. At 1920 wide and 16 px per frame this is frame
                     // 50, 800 px in.
-                    long frame = (long) ((size.Width + 0.0) * 0.42 / scene.PxPerFrame); // motion is visible mid-screen
+                    long frame = (long) (size.Width * 0.42 / scene.PxPerFrame); // motion is visible mid-screen
                     scene.PaintStatic(g, frame);
                     scene.DrawInfo(g, motionInfo ?? "");
                 }

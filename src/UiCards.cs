@@ -191,7 +191,7 @@ namespace LanmeLio.DisplayTester
             int cx = tx;
             var chips = new List<KeyValuePair<string, Tone>>();
             var res = results != null ? results(d) : null;
-            if (res != null) chips.Add(new KeyValuePair<string, Tone>(res.VerdictText, res.VerdictTone == Tone.Neutral ? Tone.Neutral : res.VerdictTone));
+            if (res != null) chips.Add(new KeyValuePair<string, Tone>(res.VerdictText, res.VerdictTone));
             if (d.Primary) chips.Add(new KeyValuePair<string, Tone>("Main display", Tone.Info));
             // The "Selected" chip is shown only when there is a choice to make.
             if (sel && displays.Count > 1) chips.Add(new KeyValuePair<string, Tone>("Selected", Tone.Info));
