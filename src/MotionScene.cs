@@ -67,10 +67,10 @@ namespace LanmeLio.DisplayTester {
             g.Clear(Back);
             using (Font f = new Font("Segoe UI", t.F(13), FontStyle.Regular, GraphicsUnit.Pixel)) {
                 TextRenderer.DrawText(g, "Frame counter — one box lights up per frame; gaps in a camera photo mean skipped frames",
-                    f, new Point(counter.X, counter.Y - t.S(24)), Color.FromArgb(150, 158, 173), Back, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                    f, new Point(counter.X, counter.Y - t.S(24)), Palette.Faint, Back, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                 for (int i = 0; i < 3; i++) {
                     TextRenderer.DrawText(g, LaneNames[i] + " · " + PxPerFrame + " px per frame (" + Math.Round(PxPerFrame * Hz) + " px/s)",
-                        f, new Point(counter.X, lanes[i].Y - t.S(22)), Color.FromArgb(150, 158, 173), Back, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                        f, new Point(counter.X, lanes[i].Y - t.S(22)), Palette.Faint, Back, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                     using (SolidBrush b = new SolidBrush(LaneBack[i])) g.FillRectangle(b, lanes[i]);
                 }
             }

@@ -351,7 +351,7 @@ namespace LanmeLio.DisplayTester {
             float x = r.X + pad, y = r.Y + pad, w = r.Width - pad * 2;
             using (var title = new SolidBrush(Color.FromArgb(a(255), 255, 255, 255)))
             using (var body = new SolidBrush(Color.FromArgb(a(255), 214, 219, 229)))
-            using (var faint = new SolidBrush(Color.FromArgb(a(255), 150, 158, 173))) {
+            using (var faint = new SolidBrush(Color.FromArgb(a(255), Palette.Faint))) {
                 var th = g.MeasureString(info.Title ?? " ", t.CardTitle, (int)w);
                 g.DrawString(info.Title ?? "", t.CardTitle, title, new RectangleF(x, y, w, th.Height));
                 y += th.Height + t.F(4);

@@ -39,7 +39,7 @@ namespace LanmeLio.Kit
             switch (t)
             {
                 case Tone.Info: return Color.FromArgb(37, 99, 235);
-                case Tone.Good: return Color.FromArgb(21, 128, 61);
+                case Tone.Good: return GreenDark;
                 case Tone.Warn: return Color.FromArgb(180, 83, 9);
                 case Tone.Bad: return Color.FromArgb(220, 38, 38);
                 default: return Muted;
